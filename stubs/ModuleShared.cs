@@ -26,42 +26,42 @@ namespace ModuleShared
 
     public class ProvisionSettingAttribute : Attribute
     {
-        public ProvisionSettingAttribute(string Name, string Type, object Default, string Description = "", string Format = "")
+        public ProvisionSettingAttribute(params object[] Arguments)
         {
         }
     }
 
     public class EnumDisplayNameAttribute : Attribute
     {
-        public EnumDisplayNameAttribute(string Name, string Description, string Icon)
+        public EnumDisplayNameAttribute(params object[] Arguments)
         {
         }
     }
 
     public class StringSelectionSourceAttribute : Attribute
     {
-        public StringSelectionSourceAttribute(Type Source, string Method)
+        public StringSelectionSourceAttribute(params object[] Arguments)
         {
         }
     }
 
     public class InlineActionAttribute : Attribute
     {
-        public InlineActionAttribute(string Module, string Method, string Caption, string Argument, bool Enabled = true)
+        public InlineActionAttribute(params object[] Arguments)
         {
         }
     }
 
     public class RelatedSettingAttribute : Attribute
     {
-        public RelatedSettingAttribute(string Setting)
+        public RelatedSettingAttribute(params object[] Arguments)
         {
         }
     }
 
     public class StoreEncryptedAttribute : Attribute
     {
-        public StoreEncryptedAttribute(bool Encrypted = true)
+        public StoreEncryptedAttribute(params object[] Arguments)
         {
         }
     }
@@ -76,7 +76,7 @@ namespace ModuleShared
 
     public class UserActionAttribute : Attribute
     {
-        public UserActionAttribute(string Caption)
+        public UserActionAttribute(params object[] Arguments)
         {
         }
     }

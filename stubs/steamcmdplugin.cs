@@ -1,5 +1,6 @@
-// Stand-in for AMP's SteamCMD plug-in: the app it is set to and a few of Steam's dedicated-server apps.
+// Stand-in for AMP's SteamCMD plug-in: a few Steam server apps, and an update that writes the manifest only.
 using System.Collections.Generic;
+using System.IO;
 
 namespace steamcmdplugin
 {
@@ -26,5 +27,12 @@ namespace steamcmdplugin
             new AppInfo { ID = 90, ClientAppID = 10, Server = "Counter-Strike 1.6 Dedicated Server", GameName = "valve", ModName = "cstrike", Srcds = true },
             new AppInfo { ID = 258550, ClientAppID = 252490, Server = "Rust Dedicated Server", GameName = "rust" },
         };
+
+        public void UpdateApp(string installDir, string beta)
+        {
+            string manifest = Path.Combine(installDir, "steamapps", $"appmanifest_{CurrentApp.ID}.acf");
+            Directory.CreateDirectory(Path.GetDirectoryName(manifest));
+            File.WriteAllText(manifest, $"\"AppState\"\n{{\n\t\"appid\"\t\"{CurrentApp.ID}\"\n\t\"name\"\t\"{CurrentApp.Server}\"\n\t\"BetaKey\"\t\"{beta}\"\n}}\n");
+        }
     }
 }

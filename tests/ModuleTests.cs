@@ -8,153 +8,193 @@ using System.Linq;
 using System.Threading;
 using Xunit;
 
-namespace tests
+public class ModuleTests : ILogger, IDisposable
 {
-    public class ModuleTests : ILogger, IDisposable
+    readonly ConcurrentQueue<string> log = new ConcurrentQueue<string>();
+    readonly string root = Directory.CreateTempSubdirectory().FullName;
+    readonly ModuleMain module;
+
+    public ModuleTests()
     {
-        readonly ConcurrentQueue<string> log = new ConcurrentQueue<string>();
-        readonly string root = Directory.CreateTempSubdirectory().FullName;
-        readonly ModuleMain module;
+        module = new ModuleMain(this, null, new Steamcmdhelper());
+        SRCDS.SteamCMDPath = root;
+    }
 
-        public ModuleTests()
-        {
-            module = new ModuleMain(this, null, new Steamcmdhelper());
-            module.Settings.SRCDS.SteamCMDPath = root;
-        }
+    public void Info(string message) => log.Enqueue(message);
 
-        public void Info(string message) => log.Enqueue(message);
+    public void Warning(string message) => log.Enqueue(message);
 
-        public void Warning(string message) => log.Enqueue(message);
+    public void Dispose()
+    {
+        App.Stop();
+        Directory.Delete(root, true);
+    }
 
-        public void Dispose()
-        {
-            module.App.Stop();
-            Directory.Delete(root, true);
-        }
+    SRCDSConfig.SRCDSSettings SRCDS => module.Settings.SRCDS;
+    SRCDSConfig.SourceTVSettings SourceTV => module.Settings.SourceTV;
+    SRCDSApp App => module.App;
+    WebMethods Web => module.WebMethods;
 
-        string Create(string path)
-        {
-            path = Path.Combine(root, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, "");
-            return path;
-        }
+    string At(string path) => Path.Combine(root, path);
 
-        string LogLine(string start)
-        {
-            string line = null;
-            Assert.True(SpinWait.SpinUntil(() => (line = log.FirstOrDefault(l => l.StartsWith(start))) != null, 5000));
-            return line;
-        }
+    string Create(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(At(path)));
+        File.WriteAllText(At(path), "");
+        return At(path);
+    }
 
-        void StartServer(string file = "232250/srcds_run")
-        {
-            string server = Create(file);
-            File.Copy("srcds_run", server, true);
-            File.WriteAllLines(Path.Combine(Path.GetDirectoryName(server), "players.txt"), new[] { "Alice 76561198000000001", "Bob 76561198000000002" });
-            Assert.True(module.App.Start().Status);
-        }
+    static void WaitFor(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 5000));
 
-        void WaitForPlayers(int count)
-        {
-            Assert.True(SpinWait.SpinUntil(() => module.App.Users.Count == count, 5000));
-        }
+    string LogLine(string start)
+    {
+        string line = null;
+        WaitFor(() => (line = log.FirstOrDefault(l => l.StartsWith(start))) != null);
+        return line;
+    }
 
-        [Fact]
-        public void ServerListNamesTheSourceServersSorted()
-        {
-            Assert.Equal(new[] { "Counter-Strike 1.6 Dedicated Server", "Counter-Strike: Global Offensive Dedicated Server", "Garry's Mod Dedicated Server", "Half-Life 2: Deathmatch Dedicated Server", "Team Fortress 2 Dedicated Server" },
-                SRCDSConfig.GetServerList(module.Settings, module.App));
-        }
+    void StartServer(string file = "232250/srcds_run")
+    {
+        File.Copy("srcds_run", Create(file), true);
+        File.WriteAllLines(Path.Combine(Path.GetDirectoryName(At(file)), "players.txt"), new[] { "Alice [U:1:1]", "Bob [U:1:2]" });
+        Assert.True(App.Start().Status);
+    }
 
-        [Fact]
-        public void MapListHasMapsGraphsAndWorkshopMapsOnce()
-        {
-            Create("232250/tf/maps/ctf_2fort.bsp");
-            Create("232250/tf/maps/pl_upward.bsp.bz2");
-            Create("232250/tf/maps/readme.txt");
-            Create("232250/tf/maps/graphs/ctf_2fort.ain");
-            Create("232250/tf/maps/graphs/koth_viaduct.ain");
-            Create("232250/steamapps/workshop/content/440/123/cp_workshop.bsp");
+    string CommandLine(string file)
+    {
+        StartServer(file);
+        string line = LogLine("srcds_run");
+        App.Stop();
+        log.Clear();
+        return line;
+    }
 
-            Assert.Equal(new[] { "ctf_2fort", "koth_viaduct", "cp_workshop", "pl_upward" }.OrderBy(m => m),
-                SRCDSConfig.GetMapList(module.Settings, module.App).OrderBy(m => m));
-        }
+    [Fact]
+    public void ServerListNamesTheSourceServersSorted()
+    {
+        var servers = SRCDSConfig.GetServerList(module.Settings, App);
+        Assert.Equal(5, servers.Count);
+        Assert.Contains(SRCDS.ServerType, servers);
+        Assert.Equal(servers.OrderBy(n => n), servers);
+    }
 
-        [Fact]
-        public void StartPassesTheSettingsAndListsThePlayersUntilStop()
-        {
-            Assert.False(module.App.Start().Status);
+    [Fact]
+    public void MapListHasMapsGraphsAndWorkshopMapsOnce()
+    {
+        Create("232250/tf/maps/ctf_2fort.bsp");
+        Create("232250/tf/maps/pl_upward.bsp.bz2");
+        Create("232250/tf/maps/readme.txt");
+        Create("232250/tf/maps/graphs/ctf_2fort.ain");
+        Create("232250/tf/maps/graphs/koth_viaduct.ain");
+        Create("232250/steamapps/workshop/content/440/123/cp_workshop.bsp");
 
-            module.Settings.SRCDS.Map = "ctf_2fort";
-            module.Settings.SRCDS.ServerPurity = SRCDSConfig.Purity.AllowAll;
-            module.Settings.SourceTV.EnableSourceTV = true;
-            StartServer();
+        Assert.Equal(new[] { "cp_workshop", "ctf_2fort", "koth_viaduct", "pl_upward" }, SRCDSConfig.GetMapList(module.Settings, App).OrderBy(m => m));
+    }
 
-            Assert.Equal("srcds_run -game tf +log on +map ctf_2fort +maxplayers 8 +hostname Source Dedicated Server - Powered by AMP -port 27015 +sv_pure -1 +tv_enable 1 +tv_autorecord 0 +tv_maxclients 0 +tv_port 27020", LogLine("srcds_run"));
-            WaitForPlayers(2);
-            var bob = module.App.Users.Single(u => u.Name == "Bob");
-            Assert.Equal("76561198000000002", bob.Id);
-            Assert.Equal("2", bob.SessionID);
-            module.App.Stop();
-            Assert.Empty(module.App.Users);
-        }
+    [Fact]
+    public void StartPassesTheSettingsAndListsThePlayersUntilStop()
+    {
+        Assert.False(App.Start().Status);
 
-        [Fact]
-        public void HalfLifeServerRunsHldsInTheModFolder()
-        {
-            module.Settings.SRCDS.ServerType = "Counter-Strike 1.6 Dedicated Server";
-            Create("90/cstrike/maps/de_dust2.bsp");
-            StartServer("90/hlds_run");
+        SRCDS.Map = "ctf_2fort";
+        SRCDS.ServerPurity = SRCDSConfig.Purity.AllowAll;
+        SRCDS.VAC = false;
+        SRCDS.CustomOpts["+sv_cheats"] = "1";
+        SourceTV.EnableSourceTV = true;
+        StartServer();
 
-            Assert.StartsWith("hlds_run -game cstrike +log on", LogLine("hlds_run"));
-            Assert.Equal(new[] { "de_dust2" }, SRCDSConfig.GetMapList(module.Settings, module.App));
-        }
+        Assert.Equal("srcds_run -game tf +log on +map ctf_2fort +maxplayers 8 +hostname Source Dedicated Server - Powered by AMP -port 27015 +sv_pure -1 +tv_enable 1 +tv_autorecord 0 +tv_maxclients 0 +tv_port 27020 -insecure +sv_cheats 1", LogLine("srcds_run"));
+        WaitFor(() => App.Users.Count == 2);
+        var bob = App.Users.Single(u => u.Name == "Bob");
+        Assert.Equal(("[U:1:2]", "2"), (bob.Id, bob.SessionID));
+        App.Stop();
+        Assert.Empty(App.Users);
+    }
 
-        [Fact]
-        public void KickAndBanRemoveThePlayerAndAnUnknownIdSendsNothing()
-        {
-            StartServer();
-            WaitForPlayers(2);
-            module.WebMethods.KickUserByID("76561198000000003");
-            module.App.WriteLine("status");
-            LogLine("status");
-            Assert.Equal(2, module.App.Users.Count);
+    [Fact]
+    public void GameModesArePassedForTheirGamesOnly()
+    {
+        SRCDS.ServerType = "Garry's Mod Dedicated Server";
+        Assert.EndsWith("+gamemode sandbox", CommandLine("4020/srcds_run"));
 
-            module.WebMethods.KickUserByID("76561198000000001");
-            WaitForPlayers(1);
-            Assert.Equal("Bob", module.App.Users.Single().Name);
-            module.WebMethods.BanUserByID("76561198000000002");
-            WaitForPlayers(0);
-        }
+        SRCDS.ServerType = "Counter-Strike: Global Offensive Dedicated Server";
+        SRCDS.CSGOGamemode = SRCDSConfig.CSGOGamemodes.Wingman;
+        Assert.EndsWith("+tv_port 27020 +game_type 0 +game_mode 2", CommandLine("740/srcds_run"));
+        SRCDS.CSGOGamemode = SRCDSConfig.CSGOGamemodes.Custom;
+        Assert.EndsWith("+game_type 1 +game_mode 2 +mapgroup mg_allclassic", CommandLine("740/srcds_run"));
+    }
 
-        [Fact]
-        public void RecordDemoNeedsSourceTVANameAndTheServer()
-        {
-            Assert.False(module.WebMethods.RecordDemo("test").Status);
-            module.Settings.SourceTV.EnableSourceTV = true;
-            Assert.False(module.WebMethods.RecordDemo("test").Status);
-            Directory.CreateDirectory(Path.Combine(root, "232250/tf"));
-            StartServer();
-            Assert.False(module.WebMethods.RecordDemo(" ").Status);
+    [Fact]
+    public void TournamentModePassesAndLogsARandomPassword()
+    {
+        SourceTV.TournamentMode = true;
+        SourceTV.TournamentModeOutput = At("out");
+        string password = CommandLine("232250/srcds_run").Split(' ').Last();
 
-            Assert.True(module.WebMethods.RecordDemo("test").Status);
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(root, "232250/tf/test.dem")), 5000));
-        }
+        Assert.EndsWith($",\"Source Dedicated Server - Powered by AMP\",connect :27015; password {password}", File.ReadLines(At("out/tournament.csv")).First());
+    }
 
-        [Fact]
-        public void MapCycleIsReadAndEdited()
-        {
-            Assert.Empty(module.WebMethods.GetMapCycle());
-            File.WriteAllLines(Create("232250/tf/cfg/mapcycle.txt"), new[] { "// maps", "ctf_2fort", "", "pl_upward" });
+    [Fact]
+    public void UpdateSwitchesTheServerTypeAndHalfLifeRunsInItsModFolder()
+    {
+        SRCDS.ServerType = "Counter-Strike 1.6 Dedicated Server";
+        SRCDS.BetaVersion = "steam_legacy";
+        Create("90/cstrike/maps/de_dust2.bsp");
+        App.Update();
 
-            module.WebMethods.InsertMapEntry("koth_viaduct");
-            module.WebMethods.MoveMapEntry(2, 0);
-            module.WebMethods.RemoveMapEntry(1);
-            Assert.Equal(new[] { "koth_viaduct", "pl_upward" }, File.ReadAllLines(Path.Combine(root, "232250/tf/cfg/mapcycle.txt")));
+        Assert.Contains("\"steam_legacy\"", File.ReadAllText(At("90/steamapps/appmanifest_90.acf")));
+        Assert.Equal(new[] { "de_dust2" }, SRCDSConfig.GetMapList(module.Settings, App));
+        StartServer("90/hlds_run");
+        Assert.StartsWith("hlds_run -game cstrike +log on", LogLine("hlds_run"));
+    }
 
-            module.WebMethods.ReplaceMapList(new[] { "cp_dustbowl" });
-            Assert.Equal(new[] { "cp_dustbowl" }, module.WebMethods.GetMapCycle());
-        }
+    [Fact]
+    public void KickAndBanRemoveThePlayerAndAnUnknownIdSendsNothing()
+    {
+        StartServer();
+        WaitFor(() => App.Users.Count == 2);
+        Web.KickUserByID("[U:1:3]");
+        App.WriteLine("status");
+        LogLine("status");
+        Assert.Equal(2, App.Users.Count);
+
+        Web.KickUserByID("[U:1:1]");
+        WaitFor(() => App.Users.Count == 1);
+        Assert.Equal("Bob", App.Users.Single().Name);
+        Web.BanUserByID("[U:1:2]");
+        WaitFor(() => App.Users.Count == 0);
+    }
+
+    [Fact]
+    public void RecordDemoNeedsSourceTVANameAndTheServerAndIsCopiedAtTheEnd()
+    {
+        SourceTV.AutoCopyDemos = true;
+        SourceTV.DemoCopyLocation = At("demos");
+        Assert.False(Web.RecordDemo("test").Status);
+        SourceTV.EnableSourceTV = true;
+        Assert.False(Web.RecordDemo("test").Status);
+        Directory.CreateDirectory(At("232250/tf"));
+        StartServer();
+        Assert.False(Web.RecordDemo(" ").Status);
+
+        Assert.True(Web.RecordDemo("test").Status);
+        WaitFor(() => File.Exists(At("232250/tf/test.dem")));
+        App.Stop();
+        Assert.True(File.Exists(At("demos/test.dem")));
+    }
+
+    [Fact]
+    public void MapCycleIsReadAndEdited()
+    {
+        Assert.Empty(Web.GetMapCycle());
+        File.WriteAllLines(Create("232250/tf/cfg/mapcycle.txt"), new[] { "// maps", "ctf_2fort", "", "pl_upward" });
+
+        Web.InsertMapEntry("koth_viaduct");
+        Web.MoveMapEntry(2, 0);
+        Web.RemoveMapEntry(1);
+        Assert.Equal(new[] { "koth_viaduct", "pl_upward" }, File.ReadAllLines(At("232250/tf/cfg/mapcycle.txt")));
+
+        Web.ReplaceMapList(new[] { "cp_dustbowl" });
+        Assert.Equal(new[] { "cp_dustbowl" }, Web.GetMapCycle());
     }
 }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using static srcdsModule.SRCDSConfig;
 
 namespace srcdsModule
 {
@@ -26,7 +27,8 @@ namespace srcdsModule
         Steamcmdhelper.AppInfo App => module.steamcmd.CurrentApp;
         string InstallPath => Path.Combine(Settings.SRCDS.SteamCMDPath, App.ID.ToString());
         string GameFolder => App.ID == 90 ? App.ModName : App.GameName;
-        string MapCyclePath => Path.Combine(InstallPath, GameFolder, "cfg", "mapcycle.txt");
+        string GamePath => Path.Combine(InstallPath, GameFolder);
+        string MapCyclePath => Path.Combine(GamePath, "cfg", "mapcycle.txt");
         bool IsRunning => server != null && !server.HasExited;
 
         public ActionResult Start()
@@ -36,7 +38,7 @@ namespace srcdsModule
             if (!File.Exists(file))
             {
                 module.log.Warning($"{file} not found");
-                return ActionResult.FailureReason($"{file} not found");
+                return ActionResult.FailureReason("The server is not installed");
             }
 
             var args = new List<string> { "-game", GameFolder, "+log", "on" };
@@ -55,6 +57,44 @@ namespace srcdsModule
                 }
             }
 
+            var srcds = Settings.SRCDS;
+            Add("+ip", srcds.ServerIPBinding);
+            if (srcds.TickRate > 0) Add("-tickrate", srcds.TickRate);
+            if (!srcds.VAC) args.Add("-insecure");
+            Add("+sv_setsteamaccount", srcds.GSLT);
+            Add("+host_workshop_collection", srcds.workshop_collection);
+            Add("-authkey", srcds.workshop_auth_key);
+            if (App.GameName == "garrysmod") Add("+gamemode", srcds.gmod_gamemode);
+            if (App.GameName == "csgo")
+            {
+                var (type, mode) = srcds.CSGOGamemode switch
+                {
+                    CSGOGamemodes.ClassicCasual => (0, 0),
+                    CSGOGamemodes.ClassicCompetitive => (0, 1),
+                    CSGOGamemodes.Wingman => (0, 2),
+                    CSGOGamemodes.ArmsRace => (1, 0),
+                    CSGOGamemodes.Demolition => (1, 1),
+                    CSGOGamemodes.Deathmatch => (1, 2),
+                    CSGOGamemodes.Guardian => (4, 0),
+                    CSGOGamemodes.CoopStrike => (4, 1),
+                    CSGOGamemodes.DangerZone => (6, 0),
+                    _ => (srcds.game_type, srcds.game_mode)
+                };
+                Add("+game_type", type);
+                Add("+game_mode", mode);
+                if (srcds.CSGOGamemode == CSGOGamemodes.Custom) Add("+mapgroup", srcds.mapgroup);
+            }
+            Add("+rcon_password", srcds.CustomRCONPassword);
+            foreach (var pair in srcds.CustomOpts) Add(pair.Key, pair.Value);
+
+            var tv = Settings.SourceTV;
+            if (tv.TournamentMode)
+            {
+                string password = Guid.NewGuid().ToString("N").Substring(0, 8);
+                Add("+sv_password", password);
+                File.AppendAllText(CreateFolderFor(Path.Combine(tv.TournamentModeOutput, "tournament.csv")), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss},\"{srcds.ServerName}\",connect {srcds.ServerIPBinding}:{srcds.ServerPortBinding}; password {password}\n");
+            }
+
             server = Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = InstallPath, RedirectStandardInput = true, RedirectStandardOutput = true });
             server.OutputDataReceived += (sender, e) => OnOutput(e.Data);
             server.BeginOutputReadLine();
@@ -66,6 +106,11 @@ namespace srcdsModule
             if (line == null)
             {
                 Users.Clear();
+                var tv = Settings.SourceTV;
+                if (tv.AutoCopyDemos)
+                {
+                    foreach (string demo in Directory.GetFiles(GamePath, "*.dem")) File.Copy(demo, CreateFolderFor(Path.Combine(tv.DemoCopyLocation, Path.GetFileName(demo))), true);
+                }
                 return;
             }
 
@@ -82,6 +127,12 @@ namespace srcdsModule
         {
             WriteLine("quit");
             server?.WaitForExit();
+        }
+
+        public void Update()
+        {
+            module.steamcmd.CurrentApp = module.CurrentApp;
+            module.steamcmd.UpdateApp(InstallPath, Settings.SRCDS.BetaVersion);
         }
 
         public void WriteLine(string line)
@@ -109,8 +160,13 @@ namespace srcdsModule
 
         public void SaveMapCycle(List<string> cycle)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(MapCyclePath));
-            File.WriteAllLines(MapCyclePath, cycle);
+            File.WriteAllLines(CreateFolderFor(MapCyclePath), cycle);
+        }
+
+        static string CreateFolderFor(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            return path;
         }
     }
 }
