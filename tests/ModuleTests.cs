@@ -105,6 +105,7 @@ public class ModuleTests : ILogger, IDisposable
 
         Assert.Equal("srcds_run -game tf +log on +map ctf_2fort +maxplayers 8 +hostname Source Dedicated Server - Powered by AMP -port 27015 +sv_pure -1 +tv_enable 1 +tv_autorecord 0 +tv_maxclients 0 +tv_port 27020 -insecure +sv_cheats 1", LogLine("srcds_run"));
         WaitFor(() => App.Users.Count == 2);
+        Assert.False(App.Start().Status);
         var bob = App.Users.Single(u => u.Name == "Bob");
         Assert.Equal(("[U:1:2]", "2"), (bob.Id, bob.SessionID));
         App.Stop();

@@ -33,6 +33,7 @@ namespace srcdsModule
 
         public ActionResult Start()
         {
+            if (IsRunning) return ActionResult.FailureReason("The server is already running");
             module.steamcmd.CurrentApp = module.CurrentApp;
             string file = Path.GetFullPath(Path.Combine(InstallPath, App.ID == 90 ? "hlds_run" : "srcds_run"));
             if (!File.Exists(file))
