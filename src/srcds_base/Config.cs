@@ -53,7 +53,7 @@ namespace srcdsModule
             public bool AutoCopyDemos;
             [WebSetting("Tournament Mode", "Generates a random server password each start, and logs a connect command in CSV format to a file.", false, "", "", "", false, "", "", "")]
             public bool TournamentMode;
-            [ProvisionSettingAttribute("SourceTV Port", "UDPPort", 27020)]
+            [ProvisionSetting("SourceTV Port", "UDPPort", 27020)]
             [WebSetting("SourceTV Port", "Which port SourceTV should listen on", false, "+tv_port", "UDPPort", "", false, "", "UDP", "")]
             public int SourceTVPort = 27020;
             [WebSetting("Demo copy location", "Where copied demos should be stored when Copy Demos Automatically is enabled", false, "", "", "", false, "", "", "")]
